@@ -21,13 +21,15 @@ builder.Services.AddCors(options =>
 
 var app = builder.Build();
 
-app.UseCors();
 app.Use(async (ctx, next) =>
 {
     if (HttpMethods.IsOptions(ctx.Request.Method) && ctx.Request.Headers.ContainsKey("Access-Control-Request-Private-Network"))
         ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
     await next();
 });
+app.UseCors();
+app.UseDefaultFiles();
+app.UseStaticFiles();
 
 app.MapGet("/health", () =>
 {
