@@ -12,7 +12,6 @@ builder.Services.AddCors(options =>
     options.AddDefaultPolicy(policy => policy
         .WithOrigins(
             "https://posweb.dalnerix.dev",
-            "http://posweb.dalnerix.dev",
             "http://127.0.0.1:3000",
             "http://localhost:3000")
         .AllowAnyHeader()
@@ -82,7 +81,7 @@ app.MapPost("/config", async (HttpRequest request) =>
     if (!string.IsNullOrWhiteSpace(dto.SyncToken)) current.SyncToken = dto.SyncToken!.Trim();
     current.ImpresoraTickets = (dto.ImpresoraTickets ?? current.ImpresoraTickets).Trim();
     if (!string.IsNullOrWhiteSpace(dto.PosUrl)) current.PosUrl = dto.PosUrl!.Trim();
-    if (dto.ListenPort is > 0 and < 65535) current.ListenPort = dto.ListenPort.Value;
+    if (dto.ListenPort is > 0 and <= 65535) current.ListenPort = dto.ListenPort.Value;
     StationConfigStore.Save(current);
 
     return Results.Json(new

@@ -35,7 +35,7 @@ public class ConfigTests
     {
         using var host = new StationHost();
         await host.Post("/config", new { sqlInstance = " SRV ", databaseName = " Tienda ", sqlUser = " caja ", codigoInstalacion = " suc09 ", syncToken = " tok ", impresoraTickets = " T1 ", posUrl = " http://pos/caja " });
-        Assert.Contains("\"needsRestart\":false", await host.Post("/config", new { databaseName = " ", sqlUser = "", codigoInstalacion = "", syncToken = " ", posUrl = "", listenPort = 65535 }));
+        Assert.Contains("\"needsRestart\":false", await host.Post("/config", new { databaseName = " ", sqlUser = "", codigoInstalacion = "", syncToken = " ", posUrl = "", listenPort = 65536 }));
         var c = StationConfigStore.Load();
         Assert.Equal(("SRV", "Tienda", "caja", "SUC09", "tok", "T1", "http://pos/caja", 9640),
             (c.SqlInstance, c.DatabaseName, c.SqlUser, c.CodigoInstalacion, c.SyncToken, c.ImpresoraTickets, c.PosUrl, c.ListenPort));

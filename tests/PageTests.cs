@@ -27,5 +27,6 @@ public class PageTests
         Assert.Equal(["https://posweb.dalnerix.dev"], pos.Headers.GetValues("Access-Control-Allow-Origin"));
         Assert.Equal(["true"], pos.Headers.GetValues("Access-Control-Allow-Private-Network"));
         Assert.False((await Preflight("https://otro.example")).Headers.Contains("Access-Control-Allow-Origin"));
+        Assert.False((await Preflight("http://posweb.dalnerix.dev")).Headers.Contains("Access-Control-Allow-Origin"));
     }
 }
